@@ -44,9 +44,7 @@ namespace Zennonex.Recorder
         {
             { "Edit", "AXTextField" }, { "Document", "AXTextArea" }, { "Hyperlink", "AXLink" }, { "Text", "AXStaticText" },
             { "Pane", "AXGroup" }, { "Custom", "AXGroup" }, { "Tab", "AXTabGroup" }, { "TabItem", "AXRadioButton" },
-            { "Tree", "AXOutline" }, { "TreeItem", "AXRow" }, { "DataGrid", "AXTable" }, { "DataItem", "AXRow" },
-            { "ListItem", "AXRow" }, { "Spinner", "AXIncrementor" }, { "ScrollBar", "AXScrollBar" }, { "Thumb", "AXValueIndicator" },
-            { "SplitButton", "AXMenuButton" }, { "Header", "AXGroup" }, { "HeaderItem", "AXButton" }, { "StatusBar", "AXGroup" },
+            { "Tree", "AXOutline" }, { "TreeItem", "AXRow" }, { "DataGrid", "AXTable" }, { "DataItem", "AXRow" }, { "ListItem", "AXRow" },
         };
 
         public static string Role(string controlType, string parentControlType)

@@ -56,8 +56,8 @@ namespace Zennonex.Recorder
 
     public static class Args
     {
-        public const string Usage = "usage: Zennonex.Recorder --out DIR [--idle-ms N] [--scale (0,1]] [--display active|all] [--exclude-pid PID]... [--exclude-bundle-id ID]...\n"
-            + "       Zennonex.Recorder --check-permissions | --request-permission screen|accessibility|input|microphone | --self-test";
+        public const string Usage = "usage: Zennonex.Recorder --out DIR [--idle-ms N] [--scale S] [--display active|all] [--exclude-pid PID]"
+            + " [--exclude-bundle-id ID] | --check-permissions | --request-permission NAME | --self-test";
         static readonly string[] PermissionNames = { "screen", "accessibility", "input", "microphone" };
 
         public static Options Parse(string[] args)
@@ -74,7 +74,7 @@ namespace Zennonex.Recorder
                 {
                     case "--out": o.OutDir = v; break;
                     case "--idle-ms": o.IdleMs = (int)Number(name, v, 0, int.MaxValue); break;
-                    case "--scale": o.Scale = Number(name, v, double.Epsilon, 1); break;
+                    case "--scale": o.Scale = Number(name, v, double.Epsilon, 1); break;     // (0, 1]
                     case "--exclude-pid": o.ExcludePids.Add((int)Number(name, v, 0, int.MaxValue)); break;
                     case "--exclude-bundle-id": o.ExcludeBundleIds.Add(v); break;
                     case "--display":
@@ -97,7 +97,7 @@ namespace Zennonex.Recorder
         {
             double d;
             if (!double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out d) || d < min || d > max)
-                throw new ArgException(name + " must be a number from " + min + " to " + max);
+                throw new ArgException(name + " does not take " + v);
             return d;
         }
     }

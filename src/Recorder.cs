@@ -67,12 +67,7 @@ namespace Zennonex.Recorder
 
         sealed class Frame
         {
-            public string Reason;
-            public DisplayInfo Display;
-            public long Epoch, TCapture;
-            public int DelayMs;
-            public bool Settle, Done;
-            public Shot Shot;
+            public string Reason; public DisplayInfo Display; public long Epoch, TCapture; public int DelayMs; public bool Settle, Done; public Shot Shot;
         }
 
         sealed class Item
@@ -86,12 +81,7 @@ namespace Zennonex.Recorder
 
         sealed class Batch
         {
-            public long T;
-            public string Text = "";
-            public int Count;
-            public SecureState Secure;
-            public AppInfo App;
-            public AXInfo Ax;
+            public long T; public string Text = ""; public int Count; public SecureState Secure; public AppInfo App; public AXInfo Ax;
         }
 
         readonly RecorderConfig config;

@@ -1,13 +1,5 @@
-// Stand-in for the Windows desktop: compiled off Windows in place of src/User32.cs, with Automation.cs beside it.
-// It answers the user32 calls from a script named by ZENNONEX_DESKTOP_SCRIPT, read as it grows, and calls the
-// installed low-level hooks as Windows would. One line a step, fields split by '|':
-//   front|PID|TITLE                      the window in front, of process PID
-//   point|TYPE|NAME|VALUE|password       the element at the pointer (TYPE: a UI Automation control type, Button …)
-//   focus|TYPE|NAME|VALUE|password       the element in focus; VALUE and "password" may be left out
-//   type|TEXT                            text, as Unicode key presses
-//   key|ctrl+shift+s                     a key and its modifiers: a letter, a digit or a VK as 0xNN
-//   click|X|Y|right                      a button pressed and released at X, Y (left when left out)
-//   wheel|X|Y|DELTA                      the wheel turned
+// Stand-in for the Windows desktop, compiled off Windows in place of src/User32.cs (see README.md): it answers the
+// user32 calls from the script named by ZENNONEX_DESKTOP_SCRIPT, read as it grows, and calls the installed hooks.
 using System;
 using System.IO;
 using System.Linq;
