@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Zennonex.Recorder
@@ -87,7 +88,7 @@ namespace Zennonex.Recorder
 
         public static JsonObject Stamp(JsonObject e, long seq, long t, DateTime ts)
         {
-            return e.Set("seq", JsonValue.Of(seq)).Set("t", JsonValue.Of(t)).Set("ts", JsonValue.Of(ts.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'")));
+            return e.Set("seq", JsonValue.Of(seq)).Set("t", JsonValue.Of(t)).Set("ts", JsonValue.Of(ts.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture)));
         }
 
         public static JsonObject Permissions(Permissions p)

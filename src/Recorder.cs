@@ -143,13 +143,13 @@ namespace Zennonex.Recorder
             }
         }
 
-        /// <summary>Pause or resume, for the pause hotkey and the tray.</summary>
+        /// <summary>For the tray.</summary>
         public void TogglePause(string source)
         {
             lock (sync) SetPaused(state == State.Recording, source, clock.MonoMs());
         }
 
-        /// <summary>The tray's Stop: asks the app to stop the recording.</summary>
+        /// <summary>The tray's Stop: asks the app to stop.</summary>
         public void RequestStop(string source)
         {
             lock (sync) Enqueue(clock.MonoMs(), f => Events.StopRequested(source));

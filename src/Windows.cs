@@ -143,8 +143,11 @@ namespace Zennonex.Recorder
         public AXInfo ElementAt(double x, double y) { return Describe(() => AutomationElement.FromPoint(new System.Windows.Point(x, y))); }
         public AXInfo Focused() { return Describe(() => AutomationElement.FocusedElement); }
 
-        /// <summary>Windows apps answer UI Automation without being asked: nothing to prepare.</summary>
-        public void Prepare(int pid, string bundleId) { }
+        /// <summary>Asks for the app's window, so that apps which build their tree only once asked (Chromium, Electron) have it ready.</summary>
+        public void Prepare(int pid, string bundleId)
+        {
+            Describe(() => { using (var p = Process.GetProcessById(pid)) return AutomationElement.FromHandle(p.MainWindowHandle); });
+        }
 
         static AXInfo Describe(Func<AutomationElement> find)
         {

@@ -56,6 +56,7 @@ namespace System.Windows.Automation
 
         public static AutomationElement FocusedElement { get { return User32.Focused; } }
         public static AutomationElement FromPoint(Point point) { return User32.Pointed; }
+        public static AutomationElement FromHandle(IntPtr window) { return null; }
 
         public bool TryGetCurrentPattern(AutomationPattern pattern, out object value)
         {
