@@ -89,7 +89,8 @@ namespace Zennonex.Recorder
                 pause.Text = paused ? "Resume" : "Pause";
             }
             var s = (long)elapsed.Elapsed.TotalSeconds;
-            icon.Text = Recorder.TrayLabel + " " + (s / 60).ToString("00") + ":" + (s % 60).ToString("00");
+            var text = Recorder.TrayLabel + " " + (s / 60).ToString("00") + ":" + (s % 60).ToString("00");
+            if (icon.Text != text) icon.Text = text;
         }
     }
 
