@@ -95,7 +95,10 @@ namespace Zennonex.Recorder
             return App(User32.GetAncestor(User32.WindowFromPoint(((long)(int)y << 32) | (uint)(int)x), 2));   // GA_ROOT
         }
 
-        static AppInfo App(IntPtr window)
+        uint namesPid;
+        string[] names;
+
+        AppInfo App(IntPtr window)
         {
             if (window == IntPtr.Zero) return null;
             uint pid;
@@ -104,18 +107,22 @@ namespace Zennonex.Recorder
             User32.GetWindowText(window, title, title.Capacity);
             var r = new int[4];
             User32.GetWindowRect(window, r);
-            string name = null, exe = null;
-            try
+            if (pid != namesPid)        // the process is opened once, not at every tick
             {
-                using (var p = Process.GetProcessById((int)pid))
+                namesPid = pid;
+                names = new string[2];
+                try
                 {
-                    name = p.ProcessName;
-                    exe = name + ".exe";
-                    exe = p.MainModule.ModuleName;
+                    using (var p = Process.GetProcessById((int)pid))
+                    {
+                        names[0] = p.ProcessName;
+                        names[1] = names[0] + ".exe";
+                        names[1] = p.MainModule.ModuleName;
+                    }
                 }
+                catch (Exception) { }       // gone, or not ours to open: what we have
             }
-            catch (Exception) { }       // gone, or not ours to open: what we have
-            return new AppInfo((int)pid, exe, name, title.ToString(), window.ToInt64(), new Rect(r[0], r[1], r[2] - r[0], r[3] - r[1]));
+            return new AppInfo((int)pid, names[1], names[0], title.ToString(), window.ToInt64(), new Rect(r[0], r[1], r[2] - r[0], r[3] - r[1]));
         }
 
         public List<DisplayInfo> Displays()
