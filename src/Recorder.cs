@@ -238,7 +238,7 @@ namespace Zennonex.Recorder
             }
             state = State.Recording;
             lastPing = lastTick = lastIdle = windowStart = now;
-            lastFingerprint = Fingerprint(IdleDisplays());
+            if (config.IdleMs > 0 && config.SkipUnchangedIdle) lastFingerprint = Fingerprint(IdleDisplays());
             CheckApp(world.Frontmost() ?? NoApp, now);
         }
 
@@ -246,10 +246,16 @@ namespace Zennonex.Recorder
         {
             if (state == State.Stopped) return;
             state = State.Stopped;
+            Cut(now);
+            Finish(reason, 0, now);
+        }
+
+        /// <summary>What is pending comes out without the frames it would have had; no frame asked for before is taken.</summary>
+        void Cut(long now)
+        {
             CloseClick(now);
             FlushBatch(now);
             epoch++;
-            Finish(reason, 0, now);
         }
 
         void Finish(string reason, int exitCode, long now)
@@ -258,17 +264,11 @@ namespace Zennonex.Recorder
             Enqueue(new Item { T = now, Frames = new Frame[0], Build = f => Events.Stopped(reason, frames, events), ExitCode = exitCode });
         }
 
-        /// <summary>A cut-off: what is pending comes out without the frames it would have had.</summary>
         void SetPaused(bool paused, string source, long now)
         {
             if (state != (paused ? State.Recording : State.Paused)) return;
             state = paused ? State.Paused : State.Recording;
-            if (paused)
-            {
-                CloseClick(now);
-                FlushBatch(now);
-                epoch++;
-            }
+            if (paused) Cut(now);
             OnPausedChanged(paused);
             Enqueue(now, f => paused ? Events.Paused(source) : Events.Resumed(source));
         }
