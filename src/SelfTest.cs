@@ -59,6 +59,7 @@ namespace Zennonex.Recorder
                 }
                 writer.Write(line);
             }
+            foreach (var dir in OutDirs) try { System.IO.Directory.Delete(dir, true); } catch (System.IO.IOException) { }
             writer.Write(failures == 0 ? "OK " + tests.Count + " tests" : "FAILED " + failures + " of " + tests.Count + " tests");
             return failures == 0 ? 0 : 1;
         }
@@ -671,6 +672,9 @@ namespace Zennonex.Recorder
         /// <summary>No test may stay hanging — if one fails, the whole suite must still finish.</summary>
         const int FakeTimeoutMs = 5000;
 
+        /// <summary>Every harness's output folder, deleted when the run ends.</summary>
+        static readonly List<string> OutDirs = new List<string>();
+
         sealed class Harness
         {
             public readonly string OutDir;
@@ -687,6 +691,7 @@ namespace Zennonex.Recorder
             {
                 OutDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zennonex-rec-test-" + Guid.NewGuid().ToString("N"));
                 System.IO.Directory.CreateDirectory(OutDir);
+                OutDirs.Add(OutDir);
                 var config = new RecorderConfig(OutDir) { IdleMs = 0, SettlePollMs = 1, SettleStableMs = 0, ShortcutFrameDelayMs = 0 };
                 if (configure != null) configure(config);
                 Recorder = new Recorder(config, Clock, Screens, Ax, World, l => { lock (sync) lines.Add(l); });
