@@ -172,8 +172,7 @@ namespace Zennonex.Recorder
                 {
                     if (click == null) return;
                     click.Frames[1] = Want("after", click.Frames[0].Display, 0, true);
-                    Enqueue(click);
-                    click = null;
+                    CloseClick(monoMs);
                     return;
                 }
                 var front = (raw.Kind == RawInput.Kinds.Key ? null : world.AppAt(raw.X, raw.Y)) ?? world.Frontmost() ?? NoApp;
