@@ -525,9 +525,9 @@ namespace Zennonex.Recorder
         /// <summary>ADR-021, TCK 6/7: a text value is cut off at 200 characters, path titles at 80.</summary>
         static void AxValueTruncated()
         {
-            var long200 = new string('x', 500);
-            var info = AXInfo.Make("AXTextArea", null, long200, long200, null, null, null,
-                new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("AXTextArea", long200), new KeyValuePair<string, string>("AXWindow", long200) });
+            var tooLong = new string('x', 500);
+            var info = AXInfo.Make("AXTextArea", null, tooLong, tooLong, null, null, null,
+                new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("AXTextArea", tooLong), new KeyValuePair<string, string>("AXWindow", tooLong) });
             Eq(200, info.Value.Length, "value");
             Eq(200, info.Title.Length, "title");
             SeqEq(new[] { "AXWindow:" + new string('x', 80), "AXTextArea:" + new string('x', 80) }, info.Path, "path");
