@@ -261,7 +261,7 @@ namespace Zennonex.Recorder
             Eq("permission", Str(events[1], "code"), "code");
             Eq(true, (bool)events[1]["fatal"], "fatal");
             Eq("permission", Str(events[2], "reason"), "reason");
-            Eq(2, (object)h.ExitCode, "exit code");
+            Eq(2, h.ExitCode, "exit code");
         }
 
         static void StopDrainsAndReportsCounts()
@@ -278,7 +278,7 @@ namespace Zennonex.Recorder
             Eq("command", Str(stopped, "reason"), "reason");
             Eq(2L, Num(stopped, "frames"), "frames");
             Eq(6L, Num(stopped, "events"), "events");
-            Eq(0, (object)h.ExitCode, "exit code");
+            Eq(0, h.ExitCode, "exit code");
         }
 
         static void PingTimeoutStops()
@@ -373,7 +373,7 @@ namespace Zennonex.Recorder
             var stopped = h.Events.Last();
             Eq("stopped", Str(stopped, "type"), "last event");
             Eq(1L, Num(stopped, "frames"), "only the app frame taken before Stop");
-            Eq(0, (object)h.ExitCode, "exit code");
+            Eq(0, h.ExitCode, "exit code");
         }
 
         /// <summary>Frames still pending at a pause are dropped: typing loses its key frame, a click its after-frame.</summary>
@@ -399,15 +399,15 @@ namespace Zennonex.Recorder
 
         static void HeldPauseHotkeyTogglesOnce()
         {
-            Eq(KeyClass.Ignored, KeyClassifier.Classify(new KeyStroke((ushort)0x52, "\x12", "R", true, false, true, false, true, false)), "held");
-            Eq(KeyClass.PauseHotkey, KeyClassifier.Classify(new KeyStroke((ushort)0x52, "\x12", "R", true, false, true, false, false, false)), "pressed");
+            Eq(KeyClass.Ignored, KeyClassifier.Classify(new KeyStroke(0x52, "\x12", "R", true, false, true, false, true, false)), "held");
+            Eq(KeyClass.PauseHotkey, KeyClassifier.Classify(new KeyStroke(0x52, "\x12", "R", true, false, true, false, false, false)), "pressed");
         }
 
         /// <summary>TCK 10 + P13: dead keys produce no text and do not become "Ctrl+^".</summary>
         static void DeadKeyIsNotAShortcut()
         {
-            Eq(KeyClass.Ignored, KeyClassifier.Classify(new KeyStroke((ushort)0xDD, "", "", false, false, false, false, false, false)), "dead key");
-            Eq(KeyClass.Char("é"), KeyClassifier.Classify(new KeyStroke((ushort)0x45, "é", null, false, false, false, false, false, false)), "composed char");
+            Eq(KeyClass.Ignored, KeyClassifier.Classify(new KeyStroke(0xDD, "", "", false, false, false, false, false, false)), "dead key");
+            Eq(KeyClass.Char("é"), KeyClassifier.Classify(new KeyStroke(0x45, "é", null, false, false, false, false, false, false)), "composed char");
         }
 
         static void NonFiniteGeometryDoesNotTrap()
@@ -555,24 +555,24 @@ namespace Zennonex.Recorder
         /// <summary>ADR-028's new assertions: the key classification by VK with macOS vocabulary.</summary>
         static void WindowsKeyClasses()
         {
-            Eq(KeyClass.Char("a"), KeyClassifier.Classify(new KeyStroke((ushort)0x41, "a", null, false, false, false, false, false, false)), "a");
-            Eq(KeyClass.Combo("ctrl+c"), KeyClassifier.Classify(new KeyStroke((ushort)0x43, "\x03", "c", true, false, false, false, false, false)), "ctrl+c");
-            Eq(KeyClass.Combo("ctrl+shift+s"), KeyClassifier.Classify(new KeyStroke((ushort)0x53, "\x13", "S", true, false, true, false, false, false)), "ctrl+shift+s");
-            Eq(KeyClass.Special("return"), KeyClassifier.Classify(new KeyStroke((ushort)0x0D, "\r", null, false, false, false, false, false, false)), "return");
-            Eq(KeyClass.Special("enter"), KeyClassifier.Classify(new KeyStroke((ushort)0x0D, "\r", null, false, false, false, false, false, true)), "keypad enter");
-            Eq(KeyClass.Special("shift+tab"), KeyClassifier.Classify(new KeyStroke((ushort)0x09, "\t", null, false, false, true, false, false, false)), "shift+tab");
-            Eq(KeyClass.Combo("ctrl+left"), KeyClassifier.Classify(new KeyStroke((ushort)0x25, "", "", true, false, false, false, false, false)), "ctrl+left");
+            Eq(KeyClass.Char("a"), KeyClassifier.Classify(new KeyStroke(0x41, "a", null, false, false, false, false, false, false)), "a");
+            Eq(KeyClass.Combo("ctrl+c"), KeyClassifier.Classify(new KeyStroke(0x43, "\x03", "c", true, false, false, false, false, false)), "ctrl+c");
+            Eq(KeyClass.Combo("ctrl+shift+s"), KeyClassifier.Classify(new KeyStroke(0x53, "\x13", "S", true, false, true, false, false, false)), "ctrl+shift+s");
+            Eq(KeyClass.Special("return"), KeyClassifier.Classify(new KeyStroke(0x0D, "\r", null, false, false, false, false, false, false)), "return");
+            Eq(KeyClass.Special("enter"), KeyClassifier.Classify(new KeyStroke(0x0D, "\r", null, false, false, false, false, false, true)), "keypad enter");
+            Eq(KeyClass.Special("shift+tab"), KeyClassifier.Classify(new KeyStroke(0x09, "\t", null, false, false, true, false, false, false)), "shift+tab");
+            Eq(KeyClass.Combo("ctrl+left"), KeyClassifier.Classify(new KeyStroke(0x25, "", "", true, false, false, false, false, false)), "ctrl+left");
             // AltGr: Ctrl+Alt combined with a text character — the channel wins, and what arrives is the character.
-            Eq(KeyClass.Char("@"), KeyClassifier.Classify(new KeyStroke((ushort)0x51, "@", "q", true, true, false, false, false, false)), "AltGr+Q on a German layout");
-            Eq(KeyClass.Combo("alt+f"), KeyClassifier.Classify(new KeyStroke((ushort)0x46, "", "f", false, true, false, false, false, false)), "alt+f");
-            Eq(KeyClass.Special("alt+f4"), KeyClassifier.Classify(new KeyStroke((ushort)0x73, "", "", false, true, false, false, false, false)), "alt+f4");
-            Eq(KeyClass.Combo("win+e"), KeyClassifier.Classify(new KeyStroke((ushort)0x45, "e", "e", false, false, false, true, false, false)), "win+e");
-            Eq(KeyClass.Combo("ctrl+space"), KeyClassifier.Classify(new KeyStroke((ushort)0x20, " ", " ", true, false, false, false, false, false)), "ctrl+space");
-            Eq(KeyClass.Combo("ctrl+5"), KeyClassifier.Classify(new KeyStroke((ushort)0x35, "", "", true, false, false, false, false, false)), "ctrl+5 without a layout mapping");
-            Eq(KeyClass.PauseHotkey, KeyClassifier.Classify(new KeyStroke((ushort)0x52, "\x12", "R", true, false, true, false, false, false)), "ctrl+shift+r");
-            Eq(KeyClass.Ignored, KeyClassifier.Classify(new KeyStroke((ushort)0x28, "", "", false, false, false, false, true, false)), "held down arrow");
-            Eq(KeyClass.Ignored, KeyClassifier.Classify(new KeyStroke((ushort)0xA0, "", "", false, false, true, false, false, false)), "shift alone");
-            Eq(KeyClass.Char("A"), KeyClassifier.Classify(new KeyStroke((ushort)0x41, "A", "A", false, false, true, false, false, false)), "shift+a types A");
+            Eq(KeyClass.Char("@"), KeyClassifier.Classify(new KeyStroke(0x51, "@", "q", true, true, false, false, false, false)), "AltGr+Q on a German layout");
+            Eq(KeyClass.Combo("alt+f"), KeyClassifier.Classify(new KeyStroke(0x46, "", "f", false, true, false, false, false, false)), "alt+f");
+            Eq(KeyClass.Special("alt+f4"), KeyClassifier.Classify(new KeyStroke(0x73, "", "", false, true, false, false, false, false)), "alt+f4");
+            Eq(KeyClass.Combo("win+e"), KeyClassifier.Classify(new KeyStroke(0x45, "e", "e", false, false, false, true, false, false)), "win+e");
+            Eq(KeyClass.Combo("ctrl+space"), KeyClassifier.Classify(new KeyStroke(0x20, " ", " ", true, false, false, false, false, false)), "ctrl+space");
+            Eq(KeyClass.Combo("ctrl+5"), KeyClassifier.Classify(new KeyStroke(0x35, "", "", true, false, false, false, false, false)), "ctrl+5 without a layout mapping");
+            Eq(KeyClass.PauseHotkey, KeyClassifier.Classify(new KeyStroke(0x52, "\x12", "R", true, false, true, false, false, false)), "ctrl+shift+r");
+            Eq(KeyClass.Ignored, KeyClassifier.Classify(new KeyStroke(0x28, "", "", false, false, false, false, true, false)), "held down arrow");
+            Eq(KeyClass.Ignored, KeyClassifier.Classify(new KeyStroke(0xA0, "", "", false, false, true, false, false, false)), "shift alone");
+            Eq(KeyClass.Char("A"), KeyClassifier.Classify(new KeyStroke(0x41, "A", "A", false, false, true, false, false, false)), "shift+a types A");
         }
 
         /// <summary>ADR-025 TCK 9: the canonical AX names match the Mac streams, so that analyze.js works over both.</summary>
