@@ -7,7 +7,7 @@ using System.Web.Script.Serialization;
 namespace Zennonex.Recorder
 {
     /// <summary>
-    /// Own runner (ADR-023): plain static methods, counter, exit code. Uses the fake world of ADR-028.
+    /// Own runner: plain static methods, counter, exit code. Uses the fake world below.
     /// </summary>
     public static class SelfTest
     {
@@ -91,7 +91,7 @@ namespace Zennonex.Recorder
         static long? Num(Dictionary<string, object> e, string key) { object v; return e.TryGetValue(key, out v) && v != null ? (long?)Convert.ToInt64(v) : null; }
         static bool IsNull(Dictionary<string, object> e, string key) { object v; return e.TryGetValue(key, out v) && v == null; }
 
-        /// <summary>The fields of the recorder-event contract (appendix ADR-020): name → list of property names.</summary>
+        /// <summary>The fields of the recorder-event contract: name → list of property names.</summary>
         static readonly Dictionary<string, string[]> Required = new Dictionary<string, string[]>
         {
             { "permissions", new[] { "screenRecording", "accessibility", "inputMonitoring", "microphone" } },
@@ -230,7 +230,7 @@ namespace Zennonex.Recorder
             Eq("zennonexSelf", Str(h.Of("suppressed").First(), "reason"), "suppressed reason");
         }
 
-        /// <summary>TCK 14: the helper must not stall. Above 50 pending frames it stops requesting idle frames, and the skipped ones are reported as suppressed.</summary>
+        /// <summary>The helper must not stall. Above 50 pending frames it stops requesting idle frames, and the skipped ones are reported as suppressed.</summary>
         static void BackpressureSkipsIdleSamples()
         {
             var h = new Harness(c => { c.IdleMs = 10; c.SkipUnchangedIdle = false; });
@@ -403,7 +403,7 @@ namespace Zennonex.Recorder
             Eq(KeyClass.PauseHotkey, KeyClassifier.Classify(new KeyStroke(0x52, "\x12", "R", true, false, true, false, false, false)), "pressed");
         }
 
-        /// <summary>TCK 10 + P13: dead keys produce no text and do not become "Ctrl+^".</summary>
+        /// <summary>Dead keys produce no text and do not become "Ctrl+^".</summary>
         static void DeadKeyIsNotAShortcut()
         {
             Eq(KeyClass.Ignored, KeyClassifier.Classify(new KeyStroke(0xDD, "", "", false, false, false, false, false, false)), "dead key");
@@ -470,7 +470,7 @@ namespace Zennonex.Recorder
         static void SecureKeyOmitsTextAndValue()
         {
             var keyJson = Events.Key("char", "hunter2", null, null, null, null, SecureState.Yes, "hunter2");
-            Check(keyJson["text"] == null, "text must be absent, not null");       // P3
+            Check(keyJson["text"] == null, "text must be absent, not null");
             Check(keyJson["valueAfter"].IsNull, "valueAfter null");
             Check(!keyJson.Serialized().Contains("hunter2"), "no secret in the line");
             Eq(JsonValue.Of(true), keyJson["secure"], "secure");
@@ -522,7 +522,7 @@ namespace Zennonex.Recorder
             throw new Failure(what + ": expected an ArgException");
         }
 
-        /// <summary>ADR-021, TCK 6/7: a text value is cut off at 200 characters, path titles at 80.</summary>
+        /// <summary>A text value is cut off at 200 characters, path titles at 80.</summary>
         static void AxValueTruncated()
         {
             var tooLong = new string('x', 500);
@@ -546,13 +546,13 @@ namespace Zennonex.Recorder
             foreach (var p in new[] { new[] { "AXSecureTextField" }, new[] { "AXTextField", "AXSecureTextField" } })
             {
                 var info = Field(p[0], p.Length > 1 ? p[1] : null, "Password", "hunter2");
-                Check(info.Secure, "secure");               // P9/P10
+                Check(info.Secure, "secure");
                 Check(info.Value == null, "no value");
                 Check(!new JsonObject().Set("ax", info.Json).Serialized().Contains("hunter2"), "no secret");
             }
         }
 
-        /// <summary>ADR-028's new assertions: the key classification by VK with macOS vocabulary.</summary>
+        /// <summary>The key classification by VK with macOS vocabulary.</summary>
         static void WindowsKeyClasses()
         {
             Eq(KeyClass.Char("a"), KeyClassifier.Classify(new KeyStroke(0x41, "a", null, false, false, false, false, false, false)), "a");
@@ -575,7 +575,7 @@ namespace Zennonex.Recorder
             Eq(KeyClass.Char("A"), KeyClassifier.Classify(new KeyStroke(0x41, "A", "A", false, false, true, false, false, false)), "shift+a types A");
         }
 
-        /// <summary>ADR-025 TCK 9: the canonical AX names match the Mac streams, so that analyze.js works over both.</summary>
+        /// <summary>The canonical AX names match the Mac streams, so that analyze.js works over both.</summary>
         static void UiaRolesMapOntoAxNames()
         {
             Eq("AXButton", UiaRoles.Role("ControlType.Button", null), "button");
@@ -587,7 +587,7 @@ namespace Zennonex.Recorder
             Check(UiaRoles.Role(null, null) == null, "no type, no role");
         }
 
-        /// <summary>ADR-028: the factor is there for the pixel count — one pixel per logical pixel, so that scale keeps its meaning everywhere. No swapping arguments: FrameSize(w, h, scale, dpiScale).</summary>
+        /// <summary>The factor is there for the pixel count — one pixel per logical pixel, so that scale keeps its meaning everywhere. No swapping arguments: FrameSize(w, h, scale, dpiScale).</summary>
         static void CaptureFactorGivesOnePixelPerLogicalPixel()
         {
             Eq(1.0, WinScreenshots.CaptureFactor(0.5, 1.0), "100 %");
